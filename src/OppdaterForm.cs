@@ -224,6 +224,14 @@ namespace Append2Field
             base.Dispose(disposing);
         }
 
+        /// <summary>
+        /// Runs before InitializeComponent, while the form has no controls yet; nothing needs
+        /// preparing before the designer code, so it does nothing.
+        /// </summary>
+        private static void PrepareForm(Form form)
+        {
+        }
+
         private static string GetResourceString(int id)
         {
             return StringProtection.StringTable.Get(id);
