@@ -32,7 +32,7 @@ namespace Act.UI
 
     public class ApplicationState
     {
-        public OpportunityList CurrentOpportunities { get; set; } = new OpportunityList();
+        public OpportunityList CurrentOpportunities { get; } = new OpportunityList();
     }
 
     public class ActFramework
