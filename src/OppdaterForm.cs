@@ -9,6 +9,9 @@ namespace Append2Field
     public partial class OppdaterForm : Form
     {
         private OpportunityList opportunityList;
+        private int selectedStatusIndex;
+        private bool updateStage;
+        private Stage selectedStage;
         private ActApplication actApplication;
         private BackgroundWorker backgroundWorker;
         private IContainer components;
@@ -53,9 +56,13 @@ namespace Append2Field
                 return;
             }
 
-            // The current lookup is read at click time and handed to the worker, so the
-            // confirmation count and the bar's Maximum match the list being processed.
+            // The current lookup and the choices are read at click time and handed to the worker,
+            // so the confirmation count and the bar's Maximum match the list being processed, and
+            // a choice changed during the run reaches no opportunity.
             opportunityList = (OpportunityList)actApplication.ApplicationState.CurrentOpportunities;
+            selectedStatusIndex = statusComboBox.SelectedIndex;
+            updateStage = updateStageCheckBox.Checked;
+            selectedStage = (Stage)stageComboBox.SelectedItem;
 
             string question = string.Format(Oppdater.Strings.DoYouReallyWishToUpdate0OpportunitiesInYourCurrentLookup, opportunityList.Count);
             if (MessageBox.Show(question, "", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
@@ -123,7 +130,7 @@ namespace Append2Field
 
                 // Index 0, which the form selects on load, has no case and leaves each status as
                 // it is.
-                switch (statusComboBox.SelectedIndex)
+                switch (selectedStatusIndex)
                 {
                     case 1:
                         opportunity.Status = OpportunityStatus.Open;
@@ -139,9 +146,9 @@ namespace Append2Field
                         break;
                 }
 
-                if (updateStageCheckBox.Checked)
+                if (updateStage)
                 {
-                    opportunity.Stage = (Stage)stageComboBox.SelectedItem;
+                    opportunity.Stage = selectedStage;
                 }
 
                 opportunity.Update();

@@ -106,6 +106,13 @@ namespace Tests
         [InlineData(4, OpportunityStatus.Inactive)]
         public void Update_SavesTheChosenStatusAndStageInEachOpportunity(int index, OpportunityStatus status)
         {
+            // A choice changed while the run goes on reaches none of the opportunities.
+            opportunities[0].Saved = () => form.Invoke((Action)delegate
+            {
+                Find<ComboBox>(926).SelectedIndex = 0;
+                Find<ComboBox>(1130).SelectedIndex = 0;
+                Find<CheckBox>(1164).Checked = false;
+            });
             Run(Do(() =>
             {
                 Find<ComboBox>(926).SelectedIndex = index;
